@@ -1,0 +1,9 @@
+namespace CrystalSkies
+{
+    public enum GameScreenState
+    {
+        Show,
+        TransitionIn,
+        TransitionOut
+    }
+}
