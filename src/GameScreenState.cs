@@ -2,7 +2,7 @@ namespace CrystalSkies
 {
     public enum GameScreenState
     {
-        Show,
+        Active,
         TransitionIn,
         TransitionOut
     }

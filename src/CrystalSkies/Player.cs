@@ -382,11 +382,11 @@ namespace CrystalSkies
             Quaternion Orientation;
             Rotation.Decompose(out Scale, out Orientation, out Position);
             Vector3 Up = Vector3.Transform(Vector3.Up, Orientation);
-            Rotation = Matrix.Transform(Rotation,
+            Rotation = Rotation * Matrix.CreateFromQuaternion(
                 Quaternion.CreateFromAxisAngle(Up, MathHelper.ToRadians(XSpinRate * PlayScreen.Game.TimeElapsed)));
-            Rotation = Matrix.Transform(Rotation,
+            Rotation = Rotation * Matrix.CreateFromQuaternion(
                 Quaternion.CreateFromAxisAngle(Up, MathHelper.ToRadians(YSpinRate * PlayScreen.Game.TimeElapsed)));
-            Rotation = Matrix.Transform(Rotation,
+            Rotation = Rotation * Matrix.CreateFromQuaternion(
                 Quaternion.CreateFromAxisAngle(Vector3.Forward, MathHelper.ToRadians(ZSpinRate * PlayScreen.Game.TimeElapsed)));
         }
 
@@ -506,7 +506,7 @@ namespace CrystalSkies
                 Rotate();
                 PowerupTimer = Math.Max(PowerupTimer - PlayScreen.Game.TimeElapsed, 0);
                 InvulnerabilityTimer = Math.Max(InvulnerabilityTimer - PlayScreen.Game.TimeElapsed, 0);
-                if (PlayScreen.State == GameState.Playing)
+                if (PlayScreen.State == GameScreenState.Active)
                 {
                     if (Keyboard.GetState().IsKeyDown(Keys.Space) ||
                         Keyboard.GetState().IsKeyDown(Keys.Up) ||

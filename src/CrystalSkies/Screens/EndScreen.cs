@@ -131,7 +131,7 @@ namespace CrystalSkies
 
             CreditsY -= 25 * Game.TimeElapsed;
 
-            if (State == GameScreenState.Inactive && CreditsY < -200)
+            if (State == GameScreenState.Active && CreditsY < -200)
                 if (Keyboard.GetState().IsKeyDown(Keys.Space) ||
                     GamePad.GetState(Game.PlayerIndex.Value).IsButtonDown(Buttons.A) ||
                     GamePad.GetState(Game.PlayerIndex.Value).IsButtonDown(Buttons.X))

@@ -154,7 +154,7 @@ namespace CrystalSkies
             Effect.CurrentTechnique = Technique;
             foreach (EffectPass Pass in Technique.Passes)
             {
-                PlayScreen.Game.GraphicsDevice.SetVertexBuffers(MeshVB,
+                PlayScreen.Game.GraphicsDevice.SetVertexBuffers(new VertexBufferBinding(MeshVB),
                     new VertexBufferBinding(InstanceVB, 0, 1));
                 PlayScreen.Game.GraphicsDevice.Indices = MeshIB;
 

@@ -1,0 +1,143 @@
+#region Using Statements
+using System;
+using System.IO;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.GamerServices;
+using Microsoft.Xna.Framework.Input;
+using Xunit;
+#endregion
+
+namespace CrystalSkies.Tests
+{
+    [Collection("Game")]
+    public class SaveLoadTests
+    {
+        static readonly string Container = Path.Combine(GameHost.SaveFolder, "Crystal Skies Save Files");
+
+        static string ShownMessage()
+        {
+            if (Play.Field<float>(typeof(SaveLoadSystem), "ErrorMessageTimer") > 0)
+                return Play.Field<string>(typeof(SaveLoadSystem), "ErrorMessage");
+            if (Play.Field<float>(typeof(SaveLoadSystem), "SuccessMessageTimer") > 0)
+                return Play.Field<string>(typeof(SaveLoadSystem), "SuccessMessage");
+            return null;
+        }
+
+        // From the title menu (not in trial): Load Game, then the slot list
+        static void OpenLoadList()
+        {
+            GameHost.Show(Game => new TitleScreen());
+            GameHost.Press(Keys.Down);
+            GameHost.Press(Keys.Space);
+            GameHost.Wait(0.5);
+        }
+
+        [Fact]
+        public void SavedLevelLoadsBackWhereItWasFromTheTitleMenu()
+        {
+            GameHost.Start();
+            Guide.IsTrialMode = false;
+            try
+            {
+                // Play level 1 until the fish rests on the floor, having taken the coin on its way
+                PlayScreen Screen = Play.StartLevel(0);
+                GameHost.Until(Game => Game.GameState.Coins == 1 && Game.GameState.Time > 2, 10, "the coin");
+
+                // Pause menu: Resume, Save Game, Quit to Menu; save in the first slot
+                GameHost.Press(Keys.Escape);
+                GameHost.Press(Keys.Down);
+                GameHost.Press(Keys.Space);
+                GameHost.Wait(0.5);
+                Vector2 Fish = Play.Fish(Screen);
+                GameHost.Press(Keys.Space);
+                GameHost.Until(Game => ShownMessage() != null, 5, "the save");
+                Assert.Equal("Game Saved", ShownMessage());
+                foreach (string File in new string[] { "Manifest.xml", "Save0.xml", "Save0.bin", "Image0.png" })
+                    Assert.True(System.IO.File.Exists(Path.Combine(Container, File)), File);
+                using (Stream Stream = File.OpenRead(Path.Combine(Container, "Manifest.xml")))
+                {
+                    GameSaveManifest Manifest = GameSaveManifest.ReadFromStream(Stream);
+                    Assert.Equal(0, Manifest[0].Level);
+                    Assert.Equal(Environment.UserName, Manifest[0].UserName);
+                    Assert.True(DateTime.Now - Manifest[0].SaveTime < TimeSpan.FromMinutes(1));
+                }
+
+                // Quit to Menu, then Load Game and the first slot
+                GameHost.Press(Keys.Down);
+                GameHost.Press(Keys.Space);
+                GameHost.Until(Game => Game.GameScreens.GameScreen is TitleScreen, 5, "the title");
+                GameHost.EachFrame = null;
+                OpenLoadList();
+                GameHost.Do(Game => Game.GameState = null);
+                GameHost.Press(Keys.Space);
+                GameHost.Until(Game => Game.GameScreens.GameScreen is PlayScreen && Game.GameScreens.GameScreen.State == GameScreenState.TransitionIn, 5, "the saved level");
+                PlayScreen Loaded = (PlayScreen)GameHost.Get(Game => Game.GameScreens.GameScreen);
+                GameHost.Until(Game => Loaded.Level != null, 5, "the level");
+
+                Assert.Equal(0, GameHost.Get(Game => Game.GameState.Level));
+                Assert.Equal(1, GameHost.Get(Game => Game.GameState.Coins));
+                Assert.Equal(255, Loaded.Level.TileMap[2, 3].TileID);
+                Assert.InRange(Vector2.Distance(Fish, Play.Fish(Loaded)), 0, 0.05f);
+                Assert.InRange(Loaded.GravityAngle, Play.Down - 0.05f, Play.Down + 0.05f);
+            }
+            finally
+            {
+                Guide.IsTrialMode = true;
+            }
+        }
+
+        [Fact]
+        public void EmptySlotDoesNothingAndADamagedSaveFailsToLoad()
+        {
+            GameHost.Start();
+            Guide.IsTrialMode = false;
+            try
+            {
+                // A game saved in the first slot, whose save file is then damaged
+                GameHost.Until(Game => PlayScreen.LevelInfos.Count == 20, 30, "the game");
+                Directory.CreateDirectory(Container);
+                GameSaveManifest Manifest = GameSaveManifest.New();
+                Manifest[0].Level = 0;
+                Manifest[0].SaveTime = DateTime.Now;
+                using (Stream Stream = File.Create(Path.Combine(Container, "Manifest.xml")))
+                    Manifest.WriteToStream(Stream);
+                File.WriteAllText(Path.Combine(Container, "Save0.xml"), "damaged");
+
+                // The second slot is empty: choosing it does nothing, Escape leaves the list
+                OpenLoadList();
+                GameHost.Press(Keys.Down);
+                GameHost.Press(Keys.Space);
+                GameHost.Wait(0.5);
+                Assert.True(Play.Field<bool>(typeof(SaveLoadSystem), "ShowingManifest"));
+                GameHost.Press(Keys.Escape);
+                Assert.False(Play.Field<bool>(typeof(SaveLoadSystem), "ShowingManifest"));
+                Assert.Null(ShownMessage());
+
+                // The first slot's file is damaged
+                GameHost.Press(Keys.Space);
+                GameHost.Wait(0.5);
+                GameHost.Press(Keys.Space);
+                GameHost.Until(Game => ShownMessage() != null, 5, "the load");
+                Assert.Equal("Failed to load game!", ShownMessage());
+                Assert.IsType<TitleScreen>(GameHost.Get(Game => Game.GameScreens.GameScreen));
+            }
+            finally
+            {
+                Guide.IsTrialMode = true;
+            }
+        }
+
+        [Fact]
+        public void TrialHidesSaveAndLoad()
+        {
+            GameHost.Start();
+            Assert.True(Guide.IsTrialMode);
+            GameHost.Do(Game => Game.PlayerIndex = PlayerIndex.One);
+            GameHost.Show(Game => new TitleScreen());
+            Assert.Equal(new bool[] { true, false, true, true }, Play.Field<bool[]>(typeof(TitleScreen), "IsMenuItemVisible"));
+            Play.StartLevel(0);
+            GameHost.Press(Keys.Escape);
+            Assert.Equal(new bool[] { true, false, true, true }, Play.Field<bool[]>(typeof(PlayScreen), "IsMenuItemVisible"));
+        }
+    }
+}
