@@ -41,7 +41,7 @@ namespace CrystalSkies.Tests
         }
 
         /// <summary>
-        /// Starts the game once (saves go to a folder of the test run's own).
+        /// Starts the game once and waits for its first frame (saves go to a folder of the test run's own).
         /// </summary>
         public static void Start()
         {
@@ -63,6 +63,9 @@ namespace CrystalSkies.Tests
                 Thread.IsBackground = true;
                 Thread.Start();
                 Started.Wait();
+
+                // Content is loaded before the first frame
+                Run(Game => true);
             }
         }
 

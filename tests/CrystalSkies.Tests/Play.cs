@@ -30,15 +30,21 @@ namespace CrystalSkies.Tests
         }
 
         /// <summary>
-        /// Resumes level Index from a saved level made of its file, the fish placed at Position.
+        /// Resumes level Index from a saved level made of its file, the fish placed at Position,
+        /// with gravity held at the angle given (down unless told).
         /// </summary>
-        public static PlayScreen StartAt(int Index, Vector2 Position, Action<GameState> Change = null, Action<Level> ChangeLevel = null)
+        public static PlayScreen StartAt(int Index, Vector2 Position, Action<GameState> Change = null, float? GravityAngle = null)
         {
-            GameHost.EachFrame = HoldGravityDown;
+            GameHost.Start();
+            float Angle = GravityAngle ?? Down;
+            GameHost.EachFrame = Game =>
+            {
+                PlayScreen Screen = Game.GameScreens.GameScreen as PlayScreen;
+                if (Screen != null)
+                    Screen.GravityAngle = Angle;
+            };
             Level Level = new Level(PlayScreen.LevelInfos[Index]);
-            if (ChangeLevel != null)
-                ChangeLevel(Level);
-            SavedLevel Saved = new SavedLevel() { LevelRotation = Down, PlayerPosition = Position };
+            SavedLevel Saved = new SavedLevel() { LevelRotation = Angle, PlayerPosition = Position };
             Level.SaveToSavedLevel(Saved);
             GameHost.Do(Game =>
             {

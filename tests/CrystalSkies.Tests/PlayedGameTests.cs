@@ -54,6 +54,7 @@ namespace CrystalSkies.Tests
         // Puts the fish on level Index's exit with the coins it needs, and waits for the bonus tally
         static PlayScreen ExitLevel(int Index)
         {
+            GameHost.Start();
             Point Exit = Play.Find(new Level(PlayScreen.LevelInfos[Index]), 1);
             PlayScreen Screen = Play.StartAt(Index, new Vector2(Exit.X, Exit.Y), GameState =>
             {

@@ -194,26 +194,26 @@ namespace CrystalSkies
             Game.SpriteBatch.DrawString(TitleFont, "BrameZa", new Vector2((287 - TitleFont.MeasureString("BrameZa").X) / 2, 80), new Color(0.5f, 1, 0.5f));
 
             Game.SpriteBatch.DrawString(TitleFont, "Programming", new Vector2(0, 130), new Color(0.8f, 1, 1));
-            Game.SpriteBatch.DrawString(CreditsFont, "Alex Carter", new Vector2(10, 165), new Color(1, 1, 1));
+            Game.SpriteBatch.DrawString(CreditsFont, "Alex Carter", new Vector2(10, 165), Color.White);
 
             Game.SpriteBatch.DrawString(TitleFont, "Art", new Vector2(0, 225), new Color(0.8f, 1, 1));
-            Game.SpriteBatch.DrawString(CreditsFont, "Jordan Blake", new Vector2(10, 260), new Color(1, 1, 1));
-            Game.SpriteBatch.DrawString(CreditsFont, "Alex Carter", new Vector2(10, 290), new Color(1, 1, 1));
+            Game.SpriteBatch.DrawString(CreditsFont, "Jordan Blake", new Vector2(10, 260), Color.White);
+            Game.SpriteBatch.DrawString(CreditsFont, "Alex Carter", new Vector2(10, 290), Color.White);
 
             Game.SpriteBatch.DrawString(TitleFont, "Independent", new Vector2((287 - TitleFont.MeasureString("Independent").X) / 2, 370), new Color(0.5f, 1, 0.5f));
 
             Game.SpriteBatch.DrawString(TitleFont, "Music", new Vector2(0, 420), new Color(0.8f, 1, 1));
-            Game.SpriteBatch.DrawString(CreditsFont, "Sam Novak", new Vector2(10, 455), new Color(1, 1, 1));
-            Game.SpriteBatch.DrawString(CreditsFont, "Chris Dalton", new Vector2(10, 485), new Color(1, 1, 1));
-            Game.SpriteBatch.DrawString(CreditsFont, "(shockwave-sound)", new Vector2(10, 515), new Color(1, 1, 1));
+            Game.SpriteBatch.DrawString(CreditsFont, "Sam Novak", new Vector2(10, 455), Color.White);
+            Game.SpriteBatch.DrawString(CreditsFont, "Chris Dalton", new Vector2(10, 485), Color.White);
+            Game.SpriteBatch.DrawString(CreditsFont, "(shockwave-sound)", new Vector2(10, 515), Color.White);
 
             Game.SpriteBatch.DrawString(TitleFont, "Sound FX", new Vector2(0, 575), new Color(0.8f, 1, 1));
-            Game.SpriteBatch.DrawString(CreditsFont, "SoundSnap Community", new Vector2(10, 610), new Color(1, 1, 1));
-            Game.SpriteBatch.DrawString(CreditsFont, "(www.soundsnap.com)", new Vector2(10, 640), new Color(1, 1, 1));
+            Game.SpriteBatch.DrawString(CreditsFont, "SoundSnap Community", new Vector2(10, 610), Color.White);
+            Game.SpriteBatch.DrawString(CreditsFont, "(www.soundsnap.com)", new Vector2(10, 640), Color.White);
 
             Game.SpriteBatch.DrawString(TitleFont, "Sky Boxes", new Vector2(0, 700), new Color(0.8f, 1, 1));
-            Game.SpriteBatch.DrawString(CreditsFont, "Robin (Unity Forums)", new Vector2(10, 735), new Color(1, 1, 1));
-            Game.SpriteBatch.DrawString(CreditsFont, "Star Box Utility", new Vector2(10, 765), new Color(1, 1, 1));
+            Game.SpriteBatch.DrawString(CreditsFont, "Robin (Unity Forums)", new Vector2(10, 735), Color.White);
+            Game.SpriteBatch.DrawString(CreditsFont, "Star Box Utility", new Vector2(10, 765), Color.White);
 
             Game.SpriteBatch.End();
 

@@ -1,6 +1,5 @@
 // Stand-in for the Farseer Physics Engine 3.x (not served by any registry here): a small 2D physics replacement written from the calls in PlayScreen.cs and Player.cs.
 // Axis-aligned bounding box.
-#nullable disable
 
 #region Using Statements
 using Microsoft.Xna.Framework;

@@ -1,6 +1,5 @@
 // Stand-in for the Farseer Physics Engine 3.x (not served by any registry here): a small 2D physics replacement written from the calls in PlayScreen.cs and Player.cs.
 // Narrow phase: a circle against a circle, a two-sided edge or an axis-aligned box.
-#nullable disable
 
 #region Using Statements
 using System;

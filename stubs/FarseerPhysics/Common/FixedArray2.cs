@@ -1,10 +1,5 @@
 // Stand-in for the Farseer Physics Engine 3.x (not served by any registry here): a small 2D physics replacement written from the calls in PlayScreen.cs and Player.cs.
 // Two-element value array (manifold points).
-#nullable disable
-
-#region Using Statements
-using System;
-#endregion
 
 namespace FarseerPhysics.Common
 {
@@ -15,14 +10,9 @@ namespace FarseerPhysics.Common
 
         public T this[int Index]
         {
-            get
-            {
-                CheckIndex(Index);
-                return Index == 0 ? Value0 : Value1;
-            }
+            get { return Index == 0 ? Value0 : Value1; }
             set
             {
-                CheckIndex(Index);
                 if (Index == 0)
                 {
                     Value0 = value;
@@ -31,14 +21,6 @@ namespace FarseerPhysics.Common
                 {
                     Value1 = value;
                 }
-            }
-        }
-
-        private static void CheckIndex(int Index)
-        {
-            if (Index < 0 || Index > 1)
-            {
-                throw new ArgumentOutOfRangeException(nameof(Index));
             }
         }
     }

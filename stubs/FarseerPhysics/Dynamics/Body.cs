@@ -1,6 +1,5 @@
 // Stand-in for the Farseer Physics Engine 3.x (not served by any registry here): a small 2D physics replacement written from the calls in PlayScreen.cs and Player.cs.
 // Body: a point mass carrying fixtures (rotation is not simulated).
-#nullable disable
 
 #region Using Statements
 using System.Collections.Generic;

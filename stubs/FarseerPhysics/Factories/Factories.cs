@@ -1,6 +1,5 @@
 // Stand-in for the Farseer Physics Engine 3.x (not served by any registry here): a small 2D physics replacement written from the calls in PlayScreen.cs and Player.cs.
 // Body and fixture creation helpers; offsets and vertices are relative to the body position.
-#nullable disable
 
 #region Using Statements
 using FarseerPhysics.Collision.Shapes;
