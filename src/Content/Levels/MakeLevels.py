@@ -12,11 +12,11 @@ TILES = {
 LEVELS = {
     # Every tile kind: crystals of 1, 2 and 3 hit points, a special crystal, a power-up, a heart,
     # a key whose lock closes the exit's alcove, a bouncer, spikes and a fire emitter's run.
-    # The fish starts above a coin.
+    # The fish starts above a coin; the other coins lie along the walls it rolls on.
     1: [
         "################",
-        "#..............#",
         "#.....c..c..c..#",
+        "#..............#",
         "#.....1..2..3..#",
         "#..h........x..#",
         "#.....p........#",
@@ -29,12 +29,12 @@ LEVELS = {
     ],
     2: [
         "##########",
-        "#........#",
         "#..c..c..#",
         "#........#",
-        "#.S....E.#",
-        "#....c...#",
         "#........#",
+        "#.S....E.#",
+        "#........#",
+        "#....c...#",
         "##########",
     ],
 }
