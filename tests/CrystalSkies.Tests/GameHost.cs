@@ -126,14 +126,22 @@ namespace CrystalSkies.Tests
             Frames(4);
         }
 
+        /// <summary>
+        /// Holds a key down and waits until the game sees it held.
+        /// </summary>
         public static void Hold(Keys Key)
         {
             Do(Game => PushKey(0x300, Key));
+            Until(Game => Keyboard.GetState().IsKeyDown(Key), 5, Key + " to be seen held");
         }
 
+        /// <summary>
+        /// Lets a key go and waits until the game sees it released.
+        /// </summary>
         public static void Release(Keys Key)
         {
             Do(Game => PushKey(0x301, Key));
+            Until(Game => Keyboard.GetState().IsKeyUp(Key), 5, Key + " to be seen released");
         }
 
         /// <summary>

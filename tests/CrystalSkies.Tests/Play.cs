@@ -2,6 +2,7 @@
 using System;
 using System.Reflection;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
 #endregion
 
 namespace CrystalSkies.Tests
@@ -86,6 +87,41 @@ namespace CrystalSkies.Tests
         public static T Field<T>(Type Type, string Name)
         {
             return (T)Type.GetField(Name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        }
+
+        /// <summary>
+        /// A private field of a screen, as it shows it.
+        /// </summary>
+        public static T Member<T>(object Instance, string Name)
+        {
+            return (T)Instance.GetType().GetField(Name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Instance);
+        }
+
+        /// <summary>
+        /// Opens the pause menu once the fish has control, and waits until the menu takes keys.
+        /// </summary>
+        public static void Pause(PlayScreen Screen)
+        {
+            GameHost.Until(Game => Member<Player>(Screen, "Player") != null && Member<Player>(Screen, "Player").HasControl, 10, "the fish to have control");
+            GameHost.Press(Keys.Escape);
+            UntilPauseMenu(Screen);
+        }
+
+        /// <summary>
+        /// Waits until the pause menu is shown, its save picture taken and no slot list over it.
+        /// </summary>
+        public static void UntilPauseMenu(PlayScreen Screen)
+        {
+            GameHost.Until(Game => Member<bool>(Screen, "ShowingMenu") && !Game.TakeSaveImage && !Field<bool>(typeof(SaveLoadSystem), "Active"),
+                5, "the pause menu shown with its save picture taken");
+        }
+
+        /// <summary>
+        /// Waits until the save slot list is shown.
+        /// </summary>
+        public static void UntilSlotList()
+        {
+            GameHost.Until(Game => Field<bool>(typeof(SaveLoadSystem), "ShowingManifest"), 5, "the save slot list");
         }
     }
 }

@@ -105,10 +105,8 @@ namespace CrystalSkies.Tests
         [Fact]
         public void PauseMenuStopsTheGameResumesItAndQuitsToTheTitle()
         {
-            Play.StartLevel(0);
-            GameHost.Until(Game => Game.GameState.Time > 0.5, 10, "the fish to warp in");
-
-            GameHost.Press(Keys.Escape);
+            PlayScreen Screen = Play.StartLevel(0);
+            Play.Pause(Screen);
             double Paused = GameHost.Get(Game => Game.GameState.Time);
             GameHost.Wait(0.5);
             Assert.Equal(Paused, GameHost.Get(Game => Game.GameState.Time));
@@ -119,7 +117,7 @@ namespace CrystalSkies.Tests
             Assert.True(GameHost.Get(Game => Game.GameState.Time) > Paused + 0.3);
 
             // In trial: Resume Game, Buy Game!, Quit to Menu
-            GameHost.Press(Keys.Escape);
+            Play.Pause(Screen);
             GameHost.Press(Keys.Down);
             GameHost.Press(Keys.Down);
             GameHost.Press(Keys.Space);
@@ -134,14 +132,14 @@ namespace CrystalSkies.Tests
                 Game.PlayerIndex = PlayerIndex.One;
                 Game.GameState = new GameState() { Level = 19, Score = 12345 };
             });
-            GameHost.Show(Game => new EndScreen());
+            EndScreen End = GameHost.Show(Game => new EndScreen());
 
             // Before the credits have scrolled by, Space does nothing
             GameHost.Press(Keys.Space);
             GameHost.Wait(1);
             Assert.IsType<EndScreen>(GameHost.Get(Game => Game.GameScreens.GameScreen));
 
-            GameHost.Wait(38);
+            GameHost.Until(Game => Play.Member<float>(End, "CreditsY") < -200, 45, "the credits to pass");
             GameHost.Press(Keys.Space);
             GameHost.Until(Game => Game.GameScreens.GameScreen is TitleScreen, 5, "the title");
         }

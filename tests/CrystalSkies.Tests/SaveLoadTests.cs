@@ -26,10 +26,12 @@ namespace CrystalSkies.Tests
         // From the title menu (not in trial): Load Game, then the slot list
         static void OpenLoadList()
         {
-            GameHost.Show(Game => new TitleScreen());
+            GameHost.Do(Game => Game.PlayerIndex = PlayerIndex.One);
+            TitleScreen Title = GameHost.Show(Game => new TitleScreen());
+            GameHost.Until(Game => Play.Member<bool>(Title, "ShowingMenu"), 5, "the title menu");
             GameHost.Press(Keys.Down);
             GameHost.Press(Keys.Space);
-            GameHost.Wait(0.5);
+            Play.UntilSlotList();
         }
 
         [Fact]
@@ -44,13 +46,13 @@ namespace CrystalSkies.Tests
                 GameHost.Until(Game => Game.GameState.Coins == 1 && Game.GameState.Time > 2, 10, "the coin");
 
                 // Pause menu: Resume, Save Game, Quit to Menu; save in the first slot
-                GameHost.Press(Keys.Escape);
+                Play.Pause(Screen);
                 GameHost.Press(Keys.Down);
                 GameHost.Press(Keys.Space);
-                GameHost.Wait(0.5);
+                Play.UntilSlotList();
                 Vector2 Fish = Play.Fish(Screen);
                 GameHost.Press(Keys.Space);
-                GameHost.Until(Game => ShownMessage() != null, 5, "the save");
+                GameHost.Until(Game => ShownMessage() != null, 5, "the \"Game Saved\" message");
                 Assert.Equal("Game Saved", ShownMessage());
                 foreach (string File in new string[] { "Manifest.xml", "Save0.xml", "Save0.bin", "Image0.png" })
                     Assert.True(System.IO.File.Exists(Path.Combine(Container, File)), File);
@@ -63,6 +65,7 @@ namespace CrystalSkies.Tests
                 }
 
                 // Quit to Menu, then Load Game and the first slot
+                Play.UntilPauseMenu(Screen);
                 GameHost.Press(Keys.Down);
                 GameHost.Press(Keys.Space);
                 GameHost.Until(Game => Game.GameScreens.GameScreen is TitleScreen, 5, "the title");
@@ -105,9 +108,9 @@ namespace CrystalSkies.Tests
 
                 // The second slot is empty: choosing it does nothing, Escape leaves the list
                 OpenLoadList();
+                GameHost.Until(Game => ShownMessage() == null, 10, "an earlier message to go");
                 GameHost.Press(Keys.Down);
                 GameHost.Press(Keys.Space);
-                GameHost.Wait(0.5);
                 Assert.True(Play.Field<bool>(typeof(SaveLoadSystem), "ShowingManifest"));
                 GameHost.Press(Keys.Escape);
                 Assert.False(Play.Field<bool>(typeof(SaveLoadSystem), "ShowingManifest"));
@@ -115,9 +118,9 @@ namespace CrystalSkies.Tests
 
                 // The first slot's file is damaged
                 GameHost.Press(Keys.Space);
-                GameHost.Wait(0.5);
+                Play.UntilSlotList();
                 GameHost.Press(Keys.Space);
-                GameHost.Until(Game => ShownMessage() != null, 5, "the load");
+                GameHost.Until(Game => ShownMessage() != null, 5, "the \"Failed to load game!\" message");
                 Assert.Equal("Failed to load game!", ShownMessage());
                 Assert.IsType<TitleScreen>(GameHost.Get(Game => Game.GameScreens.GameScreen));
             }
@@ -135,8 +138,7 @@ namespace CrystalSkies.Tests
             GameHost.Do(Game => Game.PlayerIndex = PlayerIndex.One);
             GameHost.Show(Game => new TitleScreen());
             Assert.Equal(new bool[] { true, false, true, true }, Play.Field<bool[]>(typeof(TitleScreen), "IsMenuItemVisible"));
-            Play.StartLevel(0);
-            GameHost.Press(Keys.Escape);
+            Play.Pause(Play.StartLevel(0));
             Assert.Equal(new bool[] { true, false, true, true }, Play.Field<bool[]>(typeof(PlayScreen), "IsMenuItemVisible"));
         }
     }

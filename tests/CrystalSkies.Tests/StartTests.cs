@@ -33,8 +33,8 @@ namespace CrystalSkies.Tests
 
             // No player yet: the title waits for one
             GameHost.Do(Game => Game.PlayerIndex = null);
-            GameHost.Show(Game => new TitleScreen());
-            GameHost.Wait(1.2);
+            TitleScreen Title = GameHost.Show(Game => new TitleScreen());
+            GameHost.Until(Game => Play.Member<float>(Title, "Time") > 1, 5, "PRESS [A] TO START");
             GameHost.Press(Keys.Space);
             Assert.Equal(PlayerIndex.One, GameHost.Get(Game => Game.PlayerIndex));
 
