@@ -29,6 +29,7 @@ namespace CrystalSkies
         {
             public string Name;
             public SoundEffectInstance Sound;
+            public float Volume;
         }
 
         public static Game Game;
@@ -301,14 +302,15 @@ namespace CrystalSkies
             // Load effect
             SoundEffectInstance e = Game.Content.Load<SoundEffect>("Sounds/" + Name).CreateInstance();
             e.IsLooped = Repeat;
-            e.Volume = Volume;
+            e.Volume = Volume * MasterVolume * EffectMasterVolume * EffectFadeVolume;
             e.Play();
 
             // Put in sound effect instance
             EffectInstances[InstanceID] = new EffectInstance()
             {
                 Name = Name,
-                Sound = e
+                Sound = e,
+                Volume = Volume
             };
 
             // Return ID
@@ -503,7 +505,10 @@ namespace CrystalSkies
 
         static void ApplyEffectVolume()
         {
-            SoundEffect.MasterVolume = MasterVolume * EffectMasterVolume * EffectFadeVolume;
+            // Apply to each effect instance (SoundEffect.MasterVolume would also scale a song played as sound effect)
+            for (int i = 0; i < EffectInstances.Length; ++i)
+                if (EffectInstances[i].Sound != null)
+                    EffectInstances[i].Sound.Volume = EffectInstances[i].Volume * MasterVolume * EffectMasterVolume * EffectFadeVolume;
         }
 
         #endregion

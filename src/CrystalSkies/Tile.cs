@@ -47,7 +47,7 @@ namespace CrystalSkies
         {
             TileID = Reader.ReadByte();
             byte v = Reader.ReadByte();
-            HitPoints = (sbyte)((v >> 4) & 3);
+            HitPoints = (sbyte)((v >> 4) & 15);
             Value = (sbyte)((v >> 2) & 3);
             HorzFlip = (v & 2) != 0;
             VertFlip = (v & 1) != 0;

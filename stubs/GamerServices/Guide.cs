@@ -13,10 +13,8 @@ namespace Microsoft.Xna.Framework.GamerServices
         // Only a test may turn the trial off
         public static bool IsTrialMode { get; internal set; } = true;
 
-        public static bool IsVisible
-        {
-            get { return false; }
-        }
+        // Only a test may show the guide
+        public static bool IsVisible { get; internal set; }
 
         // There is no marketplace: nothing is bought
         public static void ShowMarketplace(PlayerIndex PlayerIndex)

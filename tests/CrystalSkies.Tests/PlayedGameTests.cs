@@ -1,6 +1,7 @@
 #region Using Statements
 using System;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
@@ -161,6 +162,33 @@ namespace CrystalSkies.Tests
             // Leaving the level fades its music out
             GameHost.Show(Game => new TitleScreen());
             Assert.Equal(MediaState.Stopped, GameHost.Get(Game => MediaPlayer.State));
+
+            // The title's song, played as a sound effect, takes the master volume once and plays on when effects stop
+            GameHost.Until(Game => Play.Field<float>(typeof(AudioSystem), "_SongFadeVolume") == 1, 5, "the title music faded in");
+            try
+            {
+                GameHost.Do(Game =>
+                {
+                    AudioSystem.MasterVolume = 0.5f;
+                    AudioSystem.StopPlayingEffects();
+                });
+                SoundEffectInstance Song = Play.Field<SoundEffectInstance>(typeof(AudioSystem), "SongPlayingAsSoundEffect");
+                Assert.Equal(0.5f, GameHost.Get(Game => Song.Volume * SoundEffect.MasterVolume), 3);
+
+                // while an effect played now stays silent
+                int Coin = GameHost.Get(Game => AudioSystem.PlayEffect("Coin"));
+                object Effect = Play.Field<Array>(typeof(AudioSystem), "EffectInstances").GetValue(Coin);
+                SoundEffectInstance CoinSound = (SoundEffectInstance)Effect.GetType().GetField("Sound").GetValue(Effect);
+                Assert.Equal(0, GameHost.Get(Game => CoinSound.Volume * SoundEffect.MasterVolume));
+            }
+            finally
+            {
+                GameHost.Do(Game =>
+                {
+                    AudioSystem.MasterVolume = 1;
+                    AudioSystem.StartPlayingEffectsAgain();
+                });
+            }
         }
     }
 }

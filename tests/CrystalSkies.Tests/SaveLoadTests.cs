@@ -1,6 +1,7 @@
 #region Using Statements
 using System;
 using System.IO;
+using System.Reflection;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input;
@@ -126,6 +127,52 @@ namespace CrystalSkies.Tests
             }
             finally
             {
+                Guide.IsTrialMode = true;
+            }
+        }
+
+        [Fact]
+        public void TileKeepsItsHitPointsThroughTheSaveFile()
+        {
+            Tile Saved = new Tile() { TileID = 42, HitPoints = 5, Value = 3, HorzFlip = true, Timer = 0.25f };
+            MemoryStream Stream = new MemoryStream();
+            Saved.Write(new BinaryWriter(Stream));
+            Stream.Position = 0;
+            Tile Loaded = new Tile();
+            Loaded.Read(new BinaryReader(Stream));
+            Assert.Equal(5, Loaded.HitPoints);
+            Assert.Equal(Saved, Loaded);
+        }
+
+        [Fact]
+        public void SaveWhileTheGuideIsShownEndsAndLeavesSavingOpen()
+        {
+            GameHost.Start();
+            Guide.IsTrialMode = false;
+            try
+            {
+                PlayScreen Screen = Play.StartLevel(0);
+                Play.Pause(Screen);
+
+                // The guide is shown when the storage device has to be chosen: Save Game ends at once
+                GameHost.Do(Game =>
+                {
+                    Guide.IsVisible = true;
+                    typeof(SaveLoadSystem).GetField("Manifest", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+                });
+                GameHost.Press(Keys.Down);
+                GameHost.Press(Keys.Space);
+                Play.UntilPauseMenu(Screen);
+
+                // Once the guide is gone, Save Game shows the slot list
+                Guide.IsVisible = false;
+                GameHost.Press(Keys.Space);
+                Play.UntilSlotList();
+                GameHost.Press(Keys.Escape);
+            }
+            finally
+            {
+                Guide.IsVisible = false;
                 Guide.IsTrialMode = true;
             }
         }

@@ -153,6 +153,13 @@ namespace CrystalSkies
 				Manifest = null;
 				ManifestCompleted = true;
 			}
+            else
+            {
+                // The guide is showing: no device can be chosen now
+                FileOperationInProgress = false;
+                ManifestAborted = true;
+                ManifestCompleted = true;
+            }
         }
 		
 		static void SaveGameThread(object ThreadData)
