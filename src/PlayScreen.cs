@@ -16,7 +16,7 @@ namespace CrystalSkies
     public override float TransitionOutTime { get { return 1.0f; } }
 
     private static Microsoft.Xna.Framework.Graphics.Texture2D[] LockNKeyTextures = new Microsoft.Xna.Framework.Graphics.Texture2D[4];
-    private static Microsoft.Xna.Framework.Graphics.Texture2D[] LockIcons = new Microsoft.Xna.Framework.Graphics.Texture2D[4];
+    private static Microsoft.Xna.Framework.Graphics.Texture2D[] KeyIcons = new Microsoft.Xna.Framework.Graphics.Texture2D[4];
     private static Microsoft.Xna.Framework.Graphics.Model AllTilesModel;
     private static Microsoft.Xna.Framework.Graphics.Texture2D EmptyKeyIcon, HeartIcon, CoinIcon;
     public static Microsoft.Xna.Framework.Graphics.Texture2D GUIWindow, GUIWindowSelected, GUIErrorWindow, GUISuccessWindow, UnusedSlotImage, SlotImageBorder, SlotLevelBorder;
@@ -278,7 +278,7 @@ namespace CrystalSkies
             if (CopyOfTile.HitPoints == 0 && !SavingGame)
             {
               Level.TileMap[X, Y].HitPoints = -1;
-              Level.TileMap[X, Y].Timer = 10.0f - 0.5f;
+              Level.TileMap[X, Y].Timer = Player.RespawnLength - Player.ShrinkLength;
             }
             // Turn menu back on.
             else
@@ -414,7 +414,7 @@ namespace CrystalSkies
           }
 
           // Reset counters.
-          Game.GameState.HitPoints = 10;
+          Game.GameState.HitPoints = GameState.MaxHitPoints;
           Game.GameState.Coins = 0;
           Game.GameState.Time = 0.0f;
 
@@ -832,7 +832,7 @@ namespace CrystalSkies
         // Compute positions.
         Skybox.CameraPosition = Microsoft.Xna.Framework.Vector3.Zero;
         Skybox.Projection = Microsoft.Xna.Framework.Matrix.CreatePerspectiveFieldOfView(Microsoft.Xna.Framework.MathHelper.ToRadians(45.0f),
-            (float)Game.GraphicsDevice.Viewport.Width / (float)Game.GraphicsDevice.Viewport.Height, 0.1f, 100.0f);
+            (float)Game.GraphicsDevice.Viewport.Width / Game.GraphicsDevice.Viewport.Height, 0.1f, 100.0f);
 
         // Collect garbage.
         GC.Collect();
@@ -981,21 +981,21 @@ namespace CrystalSkies
             else if (ThisTile.TileID >= 42 && ThisTile.TileID <= 47)
             {
               Microsoft.Xna.Framework.Color Color = new Microsoft.Xna.Framework.Color(CrystalColor[ThisTile.TileID - 42].ToVector3() +
-                  new Microsoft.Xna.Framework.Vector3(0.2f - (ThisTile.HitPoints - 1) * (0.2f + 0.2f)));
+                  new Microsoft.Xna.Framework.Vector3(0.2f - (ThisTile.HitPoints - 1) * 0.4f));
               if (ThisTile.Timer == 0)
               {
                 Crystals.Add(new GemTileInstanceVertex(new Microsoft.Xna.Framework.Vector3(X, Y, 0), Color));
               }
               else
               {
-                ExplodingCrystals.Add(new ExplodingCrystalTileInstanceVertex(new Microsoft.Xna.Framework.Vector3(X, Y, 0), Color, 1.0f - ThisTile.Timer / 0.3f));
+                ExplodingCrystals.Add(new ExplodingCrystalTileInstanceVertex(new Microsoft.Xna.Framework.Vector3(X, Y, 0), Color, 1.0f - ThisTile.Timer / Player.CrystalExplodeLength));
               }
             }
             else if (ThisTile.TileID == 40)
             {
               Bouncers.Add(new TileInstanceVertex(new Microsoft.Xna.Framework.Vector3(X, Y, 0),
-                  ThisTile.Timer > 0 ? (1.0f + Microsoft.Xna.Framework.MathHelper.Lerp((float)Math.Sin((1.0f - ThisTile.Timer / 0.4f) * Math.PI),
-                      1, (float)Math.Pow(ThisTile.Timer / 0.4f, 2) * 0.6f) * 0.5f) : 1.0f));
+                  ThisTile.Timer > 0 ? (1.0f + Microsoft.Xna.Framework.MathHelper.Lerp((float)Math.Sin((1.0f - ThisTile.Timer / Player.BounceLength) * Math.PI),
+                      1, (float)Math.Pow(ThisTile.Timer / Player.BounceLength, 2) * 0.6f) * 0.5f) : 1.0f));
             }
             else if (ThisTile.TileID == 41)
             {
@@ -1003,24 +1003,24 @@ namespace CrystalSkies
             }
             else if (ThisTile.TileID == 13)
             {
-              Coins.Add(new TileInstanceVertex(new Microsoft.Xna.Framework.Vector3(X, Y, 0), ThisTile.Timer > 0 ? ThisTile.Timer / 0.5f : 1.0f));
+              Coins.Add(new TileInstanceVertex(new Microsoft.Xna.Framework.Vector3(X, Y, 0), ThisTile.Timer > 0 ? ThisTile.Timer / Player.ShrinkLength : 1.0f));
             }
             else if (ThisTile.TileID >= 7 && ThisTile.TileID <= 9)
             {
               Hearts.Add(new TileInstanceVertex(new Microsoft.Xna.Framework.Vector3(X, Y, 0), (0.6f + (ThisTile.TileID - 7) * 0.2f) *
-                  (ThisTile.Timer > 0 ? ThisTile.Timer / 0.5f : 1.0f)));
+                  (ThisTile.Timer > 0 ? ThisTile.Timer / Player.ShrinkLength : 1.0f)));
             }
             else if (ThisTile.TileID == 10 && ThisTile.HitPoints != -1)
             {
-              Powerups.Add(new TileInstanceVertex(new Microsoft.Xna.Framework.Vector3(X, Y, 0), ThisTile.Timer > 0 ? ThisTile.Timer / 0.5f : 1.0f));
+              Powerups.Add(new TileInstanceVertex(new Microsoft.Xna.Framework.Vector3(X, Y, 0), ThisTile.Timer > 0 ? ThisTile.Timer / Player.ShrinkLength : 1.0f));
             }
             else if (ThisTile.TileID >= 2 && ThisTile.TileID <= 5)
             {
-              LockKeys[ThisTile.TileID - 2].Add(new TileInstanceVertex(new Microsoft.Xna.Framework.Vector3(X, Y, 0), ThisTile.Timer > 0 ? ThisTile.Timer / 0.5f : 1.0f));
+              LockKeys[ThisTile.TileID - 2].Add(new TileInstanceVertex(new Microsoft.Xna.Framework.Vector3(X, Y, 0), ThisTile.Timer > 0 ? ThisTile.Timer / Player.ShrinkLength : 1.0f));
             }
             else if (ThisTile.TileID >= 95 && ThisTile.TileID <= 98)
             {
-              Locks[ThisTile.TileID - 95].Add(new TileInstanceVertex(new Microsoft.Xna.Framework.Vector3(X, Y, 0), ThisTile.Timer > 0 ? ThisTile.Timer / 0.5f : 1.0f));
+              Locks[ThisTile.TileID - 95].Add(new TileInstanceVertex(new Microsoft.Xna.Framework.Vector3(X, Y, 0), ThisTile.Timer > 0 ? ThisTile.Timer / Player.ShrinkLength : 1.0f));
             }
             else if (ThisTile.TileID == 100)
             {
@@ -1031,7 +1031,7 @@ namespace CrystalSkies
               }
               else
               {
-                ExplodingCrystals.Add(new ExplodingCrystalTileInstanceVertex(new Microsoft.Xna.Framework.Vector3(X, Y, 0), new Microsoft.Xna.Framework.Color(0.8666667f, 0.3137255f, 0), 1.0f - ThisTile.Timer / 0.3f));
+                ExplodingCrystals.Add(new ExplodingCrystalTileInstanceVertex(new Microsoft.Xna.Framework.Vector3(X, Y, 0), new Microsoft.Xna.Framework.Color(0.8666667f, 0.3137255f, 0), 1.0f - ThisTile.Timer / Player.CrystalExplodeLength));
               }
             }
             else if (ThisTile.TileID >= 30 && ThisTile.TileID <= 31)
@@ -1074,10 +1074,10 @@ namespace CrystalSkies
           FireHazardEmitters[i].Update(Game.GameTime, this, CameraBoundingFrustum);
         }
       }
-      foreach (var Emitter in ParticleSystems)
+      foreach (var CurrPSystem in ParticleSystems)
       {
-        Emitter.Update(Game.GameTime);
-        Emitter.SetCamera(View, Projection);
+        CurrPSystem.Update(Game.GameTime);
+        CurrPSystem.SetCamera(View, Projection);
       }
 
       // Update hint timer.
@@ -1319,9 +1319,9 @@ namespace CrystalSkies
         }
         if (FireHazardEmitters != null)
         {
-          foreach (var CurrPSystem in FireHazardEmitters)
+          foreach (var CurrEmitter in FireHazardEmitters)
           {
-            CurrPSystem.Draw(Game.GameTime);
+            CurrEmitter.Draw(Game.GameTime);
           }
         }
       }
@@ -1329,14 +1329,14 @@ namespace CrystalSkies
       // Create counter strings.
       string Score = Game.GameState.Score.ToString("D");
       string LevelString = "Level " + (Game.GameState.Level + 1).ToString("D");
-      int Seconds = (int)Game.GameState.Time, Minutes = Seconds / MenuItemHeight, Sec = Seconds % MenuItemHeight;
+      int Seconds = (int)Game.GameState.Time, Minutes = Seconds / 60, Sec = Seconds % 60;
 
       // Draw HUD.
       Game.SpriteBatch.Begin(Microsoft.Xna.Framework.Graphics.SpriteSortMode.Immediate, Microsoft.Xna.Framework.Graphics.BlendState.AlphaBlend);
 
       // Draw left GUI window.
       int GUIWidth = Level.CoinsNeeded < 750 ? 330 : 355;
-      SaveLoadSystem.DrawGUIWindow(new Microsoft.Xna.Framework.Rectangle(113, MenuItemHeight, GUIWidth, 48));
+      SaveLoadSystem.DrawGUIWindow(new Microsoft.Xna.Framework.Rectangle(113, 60, GUIWidth, 48));
 
       // Draw hit points.
       Game.SpriteBatch.Draw(HeartIcon, new Microsoft.Xna.Framework.Vector2(128, 72), null, Microsoft.Xna.Framework.Color.White, 0, Microsoft.Xna.Framework.Vector2.Zero, 1.5f,
@@ -1350,16 +1350,16 @@ namespace CrystalSkies
       Game.SpriteBatch.DrawString(CounterFont, "of " + Level.CoinsNeeded.ToString("D"), new Microsoft.Xna.Framework.Vector2(Level.CoinsNeeded < 750 ? 336 : 350, 70), Microsoft.Xna.Framework.Color.Yellow);
 
       // Draw middle GUI window.
-      SaveLoadSystem.DrawGUIWindow(new Microsoft.Xna.Framework.Rectangle(545, MenuItemHeight, 190, 48));
+      SaveLoadSystem.DrawGUIWindow(new Microsoft.Xna.Framework.Rectangle(545, 60, 190, 48));
 
       // Draw key icons.
       for (int i = 0; i < Game.GameState.HasKey.Length; i++)
       {
-        Game.SpriteBatch.Draw(Game.GameState.HasKey[i] ? LockIcons[i] : EmptyKeyIcon, new Microsoft.Xna.Framework.Vector2(560 + i * 40, 74), Microsoft.Xna.Framework.Color.White);
+        Game.SpriteBatch.Draw(Game.GameState.HasKey[i] ? KeyIcons[i] : EmptyKeyIcon, new Microsoft.Xna.Framework.Vector2(560 + i * 40, 74), Microsoft.Xna.Framework.Color.White);
       }
 
       // Draw right GUI window.
-      SaveLoadSystem.DrawGUIWindow(new Microsoft.Xna.Framework.Rectangle(1167 - GUIWidth, MenuItemHeight, GUIWidth, 48));
+      SaveLoadSystem.DrawGUIWindow(new Microsoft.Xna.Framework.Rectangle(1167 - GUIWidth, 60, GUIWidth, 48));
 
       // Draw score.
       Game.SpriteBatch.DrawString(CounterFont, Score, new Microsoft.Xna.Framework.Vector2(1152 - CounterFont.MeasureString(Score).X, 70), Microsoft.Xna.Framework.Color.White);
@@ -1396,7 +1396,7 @@ namespace CrystalSkies
         }
         else if (HintType == eHintType.NewLevel)
         {
-          string Text = string.Format("Par Time: {0:D}:{1:D2}", Level.ParTime / MenuItemHeight, Level.ParTime % MenuItemHeight);
+          string Text = string.Format("Par Time: {0:D}:{1:D2}", Level.ParTime / 60, Level.ParTime % 60);
           float W = CounterFont.MeasureString(Text).X + 30;
           float X = (1280 - W) / 2;
           SaveLoadSystem.DrawGUIWindow(new Microsoft.Xna.Framework.Rectangle((int)X, (int)Y - 10, (int)W, 48), Alpha);
@@ -1437,7 +1437,7 @@ namespace CrystalSkies
             Microsoft.Xna.Framework.MathHelper.SmoothStep(XStart, 0, Microsoft.Xna.Framework.MathHelper.Clamp(X, 0, 1)), -25), Microsoft.Xna.Framework.Color.Aqua, 0, Microsoft.Xna.Framework.Vector2.Zero, 1.25f, Microsoft.Xna.Framework.Graphics.SpriteEffects.None, 0);
         Microsoft.Xna.Framework.Vector2 Offset = new Microsoft.Xna.Framework.Vector2(Microsoft.Xna.Framework.MathHelper.SmoothStep(XStart, 0, Microsoft.Xna.Framework.MathHelper.Clamp(X - 0.25f, 0, 1)), YSkip);
         Game.SpriteBatch.DrawString(CounterFont, "Time Bonus:", Center + Offset, Microsoft.Xna.Framework.Color.White);
-        Game.SpriteBatch.DrawString(CounterFont, string.Format("{0:D}:{1:D2}", TimeActual / MenuItemHeight, TimeActual % MenuItemHeight), Center + Offset + NameOffset, Microsoft.Xna.Framework.Color.White);
+        Game.SpriteBatch.DrawString(CounterFont, string.Format("{0:D}:{1:D2}", TimeActual / 60, TimeActual % 60), Center + Offset + NameOffset, Microsoft.Xna.Framework.Color.White);
         Game.SpriteBatch.DrawString(CounterFont, "x " + TimeBonusMultiplier.ToString("D"), Center + Offset + ValueOffset, Microsoft.Xna.Framework.Color.White);
         Game.SpriteBatch.DrawString(CounterFont, "= " + TimeBon.ToString("D"), Center + Offset + BonusOffset, Microsoft.Xna.Framework.Color.White);
         Offset = new Microsoft.Xna.Framework.Vector2(Microsoft.Xna.Framework.MathHelper.SmoothStep(XStart, 0, Microsoft.Xna.Framework.MathHelper.Clamp(X - 0.5f, 0, 1)), YSkip * 2);
@@ -1528,10 +1528,10 @@ namespace CrystalSkies
 
       // Load images.
       EmptyKeyIcon = Game.Content.Load<Microsoft.Xna.Framework.Graphics.Texture2D>("Images/EmptyKey");
-      LockIcons[0] = Game.Content.Load<Microsoft.Xna.Framework.Graphics.Texture2D>("Images/FullRedKey");
-      LockIcons[1] = Game.Content.Load<Microsoft.Xna.Framework.Graphics.Texture2D>("Images/FullGreenKey");
-      LockIcons[2] = Game.Content.Load<Microsoft.Xna.Framework.Graphics.Texture2D>("Images/FullBlueKey");
-      LockIcons[3] = Game.Content.Load<Microsoft.Xna.Framework.Graphics.Texture2D>("Images/FullYellowKey");
+      KeyIcons[0] = Game.Content.Load<Microsoft.Xna.Framework.Graphics.Texture2D>("Images/FullRedKey");
+      KeyIcons[1] = Game.Content.Load<Microsoft.Xna.Framework.Graphics.Texture2D>("Images/FullGreenKey");
+      KeyIcons[2] = Game.Content.Load<Microsoft.Xna.Framework.Graphics.Texture2D>("Images/FullBlueKey");
+      KeyIcons[3] = Game.Content.Load<Microsoft.Xna.Framework.Graphics.Texture2D>("Images/FullYellowKey");
       HeartIcon = Game.Content.Load<Microsoft.Xna.Framework.Graphics.Texture2D>("Images/FullHeart");
       CoinIcon = Game.Content.Load<Microsoft.Xna.Framework.Graphics.Texture2D>("Images/Coin");
       GUIWindow = Game.Content.Load<Microsoft.Xna.Framework.Graphics.Texture2D>("Images/guiMessageBox");
@@ -1669,7 +1669,7 @@ namespace CrystalSkies
           {
             throw new Exception("Invalid level info time.");
           }
-          Time = Time_Minutes * MenuItemHeight + Time_Seconds;
+          Time = Time_Minutes * 60 + Time_Seconds;
           LevelInfos.Add(new LevelInfo() { LevelID = Level, CoinsNeeded = LevelCoins, ParTime = Time });
         }
       }
