@@ -111,7 +111,7 @@ namespace CrystalSkies
         {
             Vector2 Direction = CollisionNormal;
             float Angle = MathHelper.ToDegrees((float)Math.Acos(Vector2.Dot(Direction, Vector2.Normalize(PlayScreen.World.Gravity))));
-            float Strength = 10.0f * (1 + Angle / 180 * 1.0f);
+            float Strength = 10.0f * (1 + Angle / 180);
             return Direction * Strength;
         }
 
@@ -141,7 +141,7 @@ namespace CrystalSkies
                     this.PlayScreen.FAFEmitters.AddLast(new FAFEmitter(
                         .5f, PlayScreen.PSCrystalInnerExplosions[0], 1000, new Vector3(this.Body.Position, 0), true));
                 }
-                AudioSystem.PlayEffect("TakeDamage", CrystalExplodeLength, false, false);
+                AudioSystem.PlayEffect("TakeDamage", .3f, false, false);
             }
         }
 
@@ -154,9 +154,9 @@ namespace CrystalSkies
                 return true;
 
             Vector2 CollisionNormal;
-            FarseerPhysics.Common.FixedArray2<Vector2> CollisionNormal2;
+            FarseerPhysics.Common.FixedArray2<Vector2> CollisionPoints;
 
-            Contact.GetWorldManifold(out CollisionNormal, out CollisionNormal2);
+            Contact.GetWorldManifold(out CollisionNormal, out CollisionPoints);
 
             Point Location = Fixture2.Shape is CircleShape ?
                 new Point((int)(Fixture2.Shape as CircleShape).Position.X, (int)(Fixture2.Shape as CircleShape).Position.Y) : Point.Zero;
@@ -213,17 +213,17 @@ namespace CrystalSkies
                         PlayScreen.FAFEmitters.AddLast(new FAFEmitter(
                             Player.PowerupLength, PlayScreen.PSPowerupRespawn, 500, new Vector3(Location.X, Location.Y, 0), false));
                         PlayScreen.EncounterPowerup();
-                        AudioSystem.PlayEffect("Powerup", CrystalExplodeLength);
+                        AudioSystem.PlayEffect("Powerup", .3f);
                     }
                     else
                         FixturesToRemove.Add(Fixture2);
 
-                    if (Tile.TileID >= 1 + 1 && Tile.TileID <= 4 + 1)
+                    if (Tile.TileID >= 2 && Tile.TileID <= 5)
                     {
                         this.PlayScreen.Game.GameState.HasKey[this.PlayScreen.Level.TileMap[Location.X, Location.Y].TileID - 2] = true;
                         AudioSystem.PlayEffect("Key");
                     }
-                    else if (Tile.TileID == 12 + 1)
+                    else if (Tile.TileID == 13)
                     {
                         PlayScreen.Game.GameState.Coins += 1;
                         PlayScreen.Game.GameState.Score += 25;
@@ -231,21 +231,21 @@ namespace CrystalSkies
                             1.0f, PlayScreen.PSCoinExplosion, 200, new Vector3(Location.X, Location.Y, 0), true));
                         AudioSystem.PlayEffect("Coin", .5f);
                     }
-                    else if (Tile.TileID >= 6 + 1 && Tile.TileID <= 8 + 1)
+                    else if (Tile.TileID >= 7 && Tile.TileID <= 9)
                     {
                         int HealingAmount = Tile.TileID - 6;
-                        int NewHitPoints = Math.Min(PlayScreen.Game.GameState.HitPoints + HealingAmount, 10);
+                        int NewHitPoints = Math.Min(PlayScreen.Game.GameState.HitPoints + HealingAmount, GameState.MaxHitPoints);
                         int HealingAmount2 = NewHitPoints - PlayScreen.Game.GameState.HitPoints;
                         PlayScreen.Game.GameState.HitPoints = NewHitPoints;
                         PlayScreen.Game.GameState.Score += (HealingAmount - HealingAmount2) * 500;
 
                         PlayScreen.FAFEmitters.AddLast(new FAFEmitter(
                             1.0f, PlayScreen.PSHeartExplosion, 200, new Vector3(Location.X, Location.Y, 0), true));
-                        AudioSystem.PlayEffect("Heart", CrystalExplodeLength);
+                        AudioSystem.PlayEffect("Heart", .3f);
                     }
 
                     PlayScreen.Level.TileMap[Location.X, Location.Y].HitPoints = 0;
-                    PlayScreen.Level.TileMap[Location.X, Location.Y].Timer = 0.5f;
+                    PlayScreen.Level.TileMap[Location.X, Location.Y].Timer = Player.ShrinkLength;
                     PlayScreen.AddActiveTile(Location);
                     PlayScreen.FAFEmitters.AddLast(new FAFEmitter(
                         .5f, PlayScreen.PSPickupExplosion, 400, new Vector3(Location.X, Location.Y, 0), true));
@@ -297,7 +297,7 @@ namespace CrystalSkies
                     foreach (Point LockLocation in Locations)
                     {
                         PlayScreen.Level.TileMap[LockLocation.X, LockLocation.Y].HitPoints = 0;
-                        PlayScreen.Level.TileMap[LockLocation.X, LockLocation.Y].Timer = 0.5f;
+                        PlayScreen.Level.TileMap[LockLocation.X, LockLocation.Y].Timer = Player.ShrinkLength;
                         PlayScreen.AddActiveTile(LockLocation);
                     }
                     LocksToRemove.Add(new BodyTimer() { Body = Fixture2.Body, Timer = Player.SquishLength });
@@ -310,7 +310,7 @@ namespace CrystalSkies
 
             if (Body.LinearVelocity.Length() < 2 ||
                 MathHelper.ToDegrees((float)Math.Acos(Vector2.Dot(
-                Vector2.Normalize(CollisionNormal2[0] - Body.Position),
+                Vector2.Normalize(CollisionPoints[0] - Body.Position),
                 Vector2.Normalize(Body.LinearVelocity)))) > 70)
                 return true;
 
@@ -320,12 +320,12 @@ namespace CrystalSkies
 
             if (Random.Next(100) < 50)
             {
-                XTargetSpinRate = 135 * 1.0f + (float)Random.NextDouble() * 135 * 1.0f;
+                XTargetSpinRate = 135 + (float)Random.NextDouble() * 135;
                 XSpinAccelerating = true;
             }
             if (Random.Next(100) < 50)
             {
-                YTargetSpinRate = 135 * 1.0f + (float)Random.NextDouble() * 135 * 1.0f;
+                YTargetSpinRate = 135 + (float)Random.NextDouble() * 135;
                 YSpinAccelerating = true;
             }
 
@@ -370,7 +370,7 @@ namespace CrystalSkies
                 for (int i = (int)(PlayScreen.Game.TimeElapsed * 1000), j = 0; j < i; j++)
                 {
                     float Angle = (float)Random.NextDouble() * MathHelper.TwoPi;
-                    float Radius = (float)Random.NextDouble() * 1.0f;
+                    float Radius = (float)Random.NextDouble();
                     PlayScreen.PSFireTrail.AddParticle(
                         new Vector3(Location.X + (float)Math.Cos(Angle) * Radius, Location.Y + (float)Math.Sin(Angle) * Radius, (float)Random.NextDouble() * 2.0f - 1.0f),
                         Vector3.Zero);
@@ -419,7 +419,7 @@ namespace CrystalSkies
                 float Length = MathHelper.Lerp(2.0f, 0.0f, Interval);
                 Location = new Vector2(Body.Position.X + (float)Math.Cos(Angle) * Length,
                     Body.Position.Y + (float)Math.Sin(Angle) * Length);
-                float StarRadius = MathHelper.Clamp((1 - WarpingInTimer / WarpingInLength) * 1.25f - Player.SquishLength, 0.0f, 1.0f) * 0.5f;
+                float StarRadius = MathHelper.Clamp((1 - WarpingInTimer / WarpingInLength) * 1.25f - .25f, 0.0f, 1.0f) * 0.5f;
                 for (int i = (int)(PlayScreen.Game.TimeElapsed * 500), j = 0; j < i; j++)
                 {
                     float StarAngle = (float)Random.NextDouble() * MathHelper.TwoPi;
@@ -452,7 +452,7 @@ namespace CrystalSkies
             {
                 Vector2 Difference = ExitLevelTarget - Location;
                 if (Difference.Length() > 0.01f)
-                    Location = (Body.Position += Vector2.Normalize(Difference) * Math.Min(1 * PlayScreen.Game.TimeElapsed, Difference.Length()));
+                    Location = (Body.Position += Vector2.Normalize(Difference) * Math.Min(PlayScreen.Game.TimeElapsed, Difference.Length()));
 
                 if ((ExitLevelTimer = ExitLevelTimer - PlayScreen.Game.TimeElapsed) <= 0)
                 {
@@ -486,8 +486,8 @@ namespace CrystalSkies
                 for (ContactEdge ContactEdge = Body.ContactList; ContactEdge != null; ContactEdge = ContactEdge.Next)
                 {
                     Vector2 CollisionNormal;
-                    FarseerPhysics.Common.FixedArray2<Vector2> CollisionNormal2;
-                    ContactEdge.Contact.GetWorldManifold(out CollisionNormal, out CollisionNormal2);
+                    FarseerPhysics.Common.FixedArray2<Vector2> CollisionPoints;
+                    ContactEdge.Contact.GetWorldManifold(out CollisionNormal, out CollisionPoints);
                     if ((ContactEdge.Contact.FixtureA.ShapeType == ShapeType.Circle ||
                         ContactEdge.Contact.FixtureA.ShapeType == ShapeType.Circle) &&
                         ContactEdge.Contact.IsTouching() &&
@@ -563,7 +563,7 @@ namespace CrystalSkies
                 Effect.Parameters["View"].SetValue(PlayScreen.View);
                 Effect.Parameters["Projection"].SetValue(PlayScreen.Projection);
                 Effect.Parameters["World"].SetValue(
-                    Matrix.CreateScale(0.008f * (ExitLevelTimer > 0 ? ExitLevelTimer / ExitLevelLength : 1) * (WarpingInTimer > 0 ? MathHelper.Clamp((1 - WarpingInTimer / WarpingInLength) * 1.25f - Player.SquishLength, 0.0f, 1.0f) : 1)) *
+                    Matrix.CreateScale(0.008f * (ExitLevelTimer > 0 ? ExitLevelTimer / ExitLevelLength : 1) * (WarpingInTimer > 0 ? MathHelper.Clamp((1 - WarpingInTimer / WarpingInLength) * 1.25f - .25f, 0.0f, 1.0f) : 1)) *
                     Matrix.CreateFromYawPitchRoll(MathHelper.ToRadians(90), MathHelper.ToRadians(-90), 0) *
                     Matrix.CreateRotationZ(Angle) *
                     Matrix.CreateScale(1.0f - Pinch, 1, 1) *
