@@ -51,7 +51,7 @@ namespace CrystalSkies
             IsVisible = false;
 
             // Taking into account the frame time, we add our addition particles
-            float Position = (float)GameTime.ElapsedGameTime.TotalSeconds;
+            float ElapsedTime = (float)GameTime.ElapsedGameTime.TotalSeconds;
 
             ParticleSystem.SetCamera(PlayScreen.View, PlayScreen.Projection);
 
@@ -59,7 +59,7 @@ namespace CrystalSkies
             if (CameraFrustum.Contains(BoundingSphere) == ContainmentType.Disjoint) return;
             IsVisible = true;
 
-            int ParticlesToAdd = (int)(500.0f * Position);
+            int ParticlesToAdd = (int)(500.0f * ElapsedTime);
 
             // Consturct the particle
             for (int i = 0; i < ParticlesToAdd; i++)
@@ -68,16 +68,16 @@ namespace CrystalSkies
                 float Direction = (float)(MathHelper.TwoPi * Random.NextDouble());
                 float Rand = 0.3f * (float)Random.NextDouble();
                 
-                float OffX = (float)Math.Cos((double)Direction) * Rand;
+                float OffX = (float)Math.Cos(Direction) * Rand;
                 float Rotation = PositionRotationSize.Z - MathHelper.PiOver2;
 
                 // Emit a particle in line with the direction
-                Vector3 Vel = new Vector3((float)Math.Cos((double)PositionRotationSize.Z) * 10,
+                Vector3 Vel = new Vector3((float)Math.Cos(PositionRotationSize.Z) * 10,
                     (float)Math.Sin(PositionRotationSize.Z) * 10, 0.0f);
 
                 ParticleSystem.AddParticle(new Vector3(PositionRotationSize.X + (float)Math.Cos(Rotation) * OffX,
                     PositionRotationSize.Y + (float)Math.Sin(Rotation) * OffX,
-                    (float)Math.Sin((double)Direction) * Rand) - Vel * Position * (float)Random.NextDouble(),
+                    (float)Math.Sin(Direction) * Rand) - Vel * ElapsedTime * (float)Random.NextDouble(),
                     Vel);
             }
 

@@ -101,7 +101,7 @@ namespace CrystalSkies
 
                     SaveManifest = ReadGameSaveManifest(Container);
 
-                    for (int i = 0; i < 6; i++)
+                    for (int i = 0; i < GameSaveManifest.SaveSlots; i++)
                     {
                         string ImageFilename = "Image" + i.ToString("D") + ".png";
                         if (SaveManifest[i].SaveTime != DateTime.MinValue && Container.FileExists(ImageFilename))
@@ -200,7 +200,7 @@ namespace CrystalSkies
                         }
 
                         using (Stream stream = Container.OpenFile("Image" + Info.SaveSlot.ToString("D") + ".png", FileMode.Create, FileAccess.Write))
-                            Game.RTSaveImage.SaveAsPng(stream, 110, 110);
+                            Game.RTSaveImage.SaveAsPng(stream, Game.SaveImageSize, Game.SaveImageSize);
                         
                         if (OldEntry.Image != null)
                         {
@@ -581,12 +581,12 @@ namespace CrystalSkies
             {
                 // Compute Controls Window size
                 int ButtonSpace = 10;
-                int TextSpaceA = ButtonSpace + ((int)35 + (int)Font.MeasureString(Saving ? ": Save  " : ": Load  ").X);
-                int TextSpaceB = TextSpaceA + ((int)35 + (int)Font.MeasureString(": Abort  ").X);
+                int TextSpaceA = ButtonSpace + (35 + (int)Font.MeasureString(Saving ? ": Save  " : ": Load  ").X);
+                int TextSpaceB = TextSpaceA + (35 + (int)Font.MeasureString(": Abort  ").X);
                 int Y = 608;
 
                 int ControlsWindowHeight = 48;
-                int ControlsWindowWidth = TextSpaceB + (int)35 + (int)Font.MeasureString(": New Device").X + 10;
+                int ControlsWindowWidth = TextSpaceB + 35 + (int)Font.MeasureString(": New Device").X + 10;
                 
                 int ControlsWindowX = (1280 - ControlsWindowWidth) / 2;
                 int ControlsWindowY = Y+10;
@@ -599,7 +599,7 @@ namespace CrystalSkies
                 Game.SpriteBatch.Draw(TitleScreen.ButtonY, new Rectangle(ControlsWindowX + TextSpaceB, ControlsWindowY, 30, 30), Color.White);
                 Game.SpriteBatch.DrawString(Font, ": New Device", new Vector2(ControlsWindowX + TextSpaceB + 35, ControlsWindowY), Color.White);
 
-                for (int i = 0; i < 6; i++)
+                for (int i = 0; i < GameSaveManifest.SaveSlots; i++)
                 {
                     GameSaveManifestEntry Entry = GameSaveManifest[i];
                     Color BorderColor = (SelectedSaveSlot == i) ? Color.Lerp(Color.CornflowerBlue, Color.DeepSkyBlue, (float)Math.Abs(Math.Cos(Game.TotalTime*4.0*Math.PI))) : Color.LightGray;

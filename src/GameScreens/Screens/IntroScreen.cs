@@ -72,15 +72,15 @@ be the one that sends him home."
 
 			Game.SpriteBatch.Draw(Intro, IntroPosition + new Vector2(475, -45), null, Color.White, 0, Vector2.Zero, 1.2f, SpriteEffects.None, 0);
 
-            float onorm = TitleScreen.PressButtonFont.MeasureString("Press ").X;
-            float scale = 40;
-            float offs = TitleScreen.PressButtonFont.MeasureString(" to continue...").X;
-            Vector2 offset = new Vector2((1280 - onorm - scale - offs) / 2, IntroPosition.Y + Intro.Height + 50);
+            float PressWidth = TitleScreen.PressButtonFont.MeasureString("Press ").X;
+            float ButtonSize = 40;
+            float ContinueWidth = TitleScreen.PressButtonFont.MeasureString(" to continue...").X;
+            Vector2 offset = new Vector2((1280 - PressWidth - ButtonSize - ContinueWidth) / 2, IntroPosition.Y + Intro.Height + 50);
 
             Color c = Color.White * ((float)Math.Sin(Game.TotalTime / 0.4f * Math.PI) * 0.1f + 0.9f);
             Game.SpriteBatch.DrawString(TitleScreen.PressButtonFont, "Press", offset, c);
-            Game.SpriteBatch.Draw(TitleScreen.ButtonA, new Rectangle((int)(offset.X + onorm), (int)(offset.Y - 5), (int)scale, (int)scale), Color.White);
-            Game.SpriteBatch.DrawString(TitleScreen.PressButtonFont, " to continue...", offset + new Vector2(onorm + scale, 0), c);
+            Game.SpriteBatch.Draw(TitleScreen.ButtonA, new Rectangle((int)(offset.X + PressWidth), (int)(offset.Y - 5), (int)ButtonSize, (int)ButtonSize), Color.White);
+            Game.SpriteBatch.DrawString(TitleScreen.PressButtonFont, " to continue...", offset + new Vector2(PressWidth + ButtonSize, 0), c);
 
 			Game.SpriteBatch.End();
 

@@ -261,7 +261,7 @@ namespace CrystalSkies
             if (T < tM)
                 return (float)Math.Pow((tM - T) / tM, power * power2) * off - off;
             else
-                return (float)Math.Pow((T - tM) / (1 - tM), power) * (1 - -off) + -off;
+                return (float)Math.Pow((T - tM) / (1 - tM), power) * (1 + off) - off;
         }
     }
 }
