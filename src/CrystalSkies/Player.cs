@@ -235,9 +235,9 @@ namespace CrystalSkies
                     {
                         int HealingAmount = Tile.TileID - 6;
                         int NewHitPoints = Math.Min(PlayScreen.Game.GameState.HitPoints + HealingAmount, GameState.MaxHitPoints);
-                        int HealingAmount2 = NewHitPoints - PlayScreen.Game.GameState.HitPoints;
+                        int HealedAmount = NewHitPoints - PlayScreen.Game.GameState.HitPoints;
                         PlayScreen.Game.GameState.HitPoints = NewHitPoints;
-                        PlayScreen.Game.GameState.Score += (HealingAmount - HealingAmount2) * 500;
+                        PlayScreen.Game.GameState.Score += (HealingAmount - HealedAmount) * 500;
 
                         PlayScreen.FAFEmitters.AddLast(new FAFEmitter(
                             1.0f, PlayScreen.PSHeartExplosion, 200, new Vector3(Location.X, Location.Y, 0), true));
