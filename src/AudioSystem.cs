@@ -329,6 +329,7 @@ namespace CrystalSkies
 
             // Stop
             EffectInstances[EffectInstanceID].Sound.Stop(false);
+            EffectInstances[EffectInstanceID].Sound.Dispose();
             EffectInstances[EffectInstanceID].Name = null;
             EffectInstances[EffectInstanceID].Sound = null;
         }
@@ -382,6 +383,7 @@ namespace CrystalSkies
             for (int i = 0; i < EffectInstances.Length; ++i)
                 if (EffectInstances[i].Sound != null && EffectInstances[i].Sound.State == SoundState.Stopped)
                 {
+                    EffectInstances[i].Sound.Dispose();
                     EffectInstances[i].Name = null;
                     EffectInstances[i].Sound = null;
                 }
@@ -477,6 +479,7 @@ namespace CrystalSkies
                 if (EffectInstances[i].Sound != null)
                 {
                     EffectInstances[i].Sound.Stop(true);
+                    EffectInstances[i].Sound.Dispose();
                     EffectInstances[i].Name = null;
                     EffectInstances[i].Sound = null;
                 }

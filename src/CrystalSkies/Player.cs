@@ -383,7 +383,7 @@ namespace CrystalSkies
             Rotation.Decompose(out Scale, out Orientation, out Position);
             Vector3 Up = Vector3.Transform(Vector3.Up, Orientation);
             Rotation = Rotation * Matrix.CreateFromQuaternion(
-                Quaternion.CreateFromAxisAngle(Up, MathHelper.ToRadians(XSpinRate * PlayScreen.Game.TimeElapsed)));
+                Quaternion.CreateFromAxisAngle(Vector3.Transform(Vector3.Right, Orientation), MathHelper.ToRadians(XSpinRate * PlayScreen.Game.TimeElapsed)));
             Rotation = Rotation * Matrix.CreateFromQuaternion(
                 Quaternion.CreateFromAxisAngle(Up, MathHelper.ToRadians(YSpinRate * PlayScreen.Game.TimeElapsed)));
             Rotation = Rotation * Matrix.CreateFromQuaternion(
@@ -489,7 +489,7 @@ namespace CrystalSkies
                     FarseerPhysics.Common.FixedArray2<Vector2> CollisionPoints;
                     ContactEdge.Contact.GetWorldManifold(out CollisionNormal, out CollisionPoints);
                     if ((ContactEdge.Contact.FixtureA.ShapeType == ShapeType.Circle ||
-                        ContactEdge.Contact.FixtureA.ShapeType == ShapeType.Circle) &&
+                        ContactEdge.Contact.FixtureB.ShapeType == ShapeType.Circle) &&
                         ContactEdge.Contact.IsTouching() &&
                         Math.Abs(MathHelper.ToDegrees((float)Math.Acos(Vector2.Dot(CollisionNormal, Vector2.Normalize(PlayScreen.World.Gravity))))) > 100)
                         Colliders[ContactEdge.Contact.FixtureB] = true;

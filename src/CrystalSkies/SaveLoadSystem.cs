@@ -180,11 +180,11 @@ namespace CrystalSkies
                     
                     Game.RTSaveImageCopy = null;
 
-                    using (Stream stream = Container.OpenFile("Manifest.xml", FileMode.Create, FileAccess.Write))
-                        Info.GameSaveManifest.WriteToStream(stream);
-
                     try
                     {
+                        using (Stream stream = Container.OpenFile("Manifest.xml", FileMode.Create, FileAccess.Write))
+                            Info.GameSaveManifest.WriteToStream(stream);
+
                         using (Stream stream = Container.OpenFile("Save" + Info.SaveSlot.ToString("D") + ".xml", FileMode.Create, FileAccess.Write))
                         {
                             GameStateSaveStruct SaveStruct = new GameStateSaveStruct() { GameState = Game.GameState, SavedLevel = Info.SavedLevel };
@@ -210,6 +210,8 @@ namespace CrystalSkies
                     }
                     catch
                     {
+                        if (Info.GameSaveManifest[Info.SaveSlot].Image != null)
+                            Info.GameSaveManifest[Info.SaveSlot].Image.Dispose();
                         Info.GameSaveManifest[Info.SaveSlot] = OldEntry;
                         using (Stream stream = Container.OpenFile("Manifest.xml", FileMode.Create, FileAccess.Write))
                             Info.GameSaveManifest.WriteToStream(stream);
@@ -288,7 +290,7 @@ namespace CrystalSkies
                     }
                 }
             }
-            catch { SaveLoadFailed = true; }
+            catch { SaveLoadFailed = true; SavedLevel = null; }
             FileOperationInProgress = false;
             LoadCompleted = true;
         }

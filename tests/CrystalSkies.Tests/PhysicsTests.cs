@@ -1,5 +1,6 @@
 #region Using Statements
 using System;
+using System.Reflection;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Xunit;
@@ -46,6 +47,24 @@ namespace CrystalSkies.Tests
                 return Rest > 20;
             }, 5, "the fish to rest");
             Assert.InRange(LastY, 0.8f, 0.95f);
+        }
+
+        [Fact]
+        public void XSpinTipsTheFishOverWhileYSpinTurnsItAboutItsUp()
+        {
+            Player Fish = Play.Member<Player>(Play.StartLevel(0), "Player");
+            MethodInfo Rotate = typeof(Player).GetMethod("Rotate", BindingFlags.NonPublic | BindingFlags.Instance);
+            Func<float, float, Vector3> UpAfterSpin = (XSpin, YSpin) => GameHost.Get(Game =>
+            {
+                Fish.Rotation = Matrix.Identity;
+                Fish.XSpinRate = Fish.XTargetSpinRate = XSpin;
+                Fish.YSpinRate = Fish.YTargetSpinRate = YSpin;
+                Fish.ZSpinRate = 0;
+                Rotate.Invoke(Fish, null);
+                return Vector3.TransformNormal(Vector3.Up, Fish.Rotation);
+            });
+            Assert.InRange(Vector3.Dot(UpAfterSpin(3000, 0), Vector3.Up), -1, 0.98f);
+            Assert.InRange(Vector3.Dot(UpAfterSpin(0, 3000), Vector3.Up), 0.9999f, 1.0001f);
         }
     }
 }

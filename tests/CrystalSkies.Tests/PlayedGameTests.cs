@@ -145,6 +145,12 @@ namespace CrystalSkies.Tests
             GameHost.Until(Game => Game.GameScreens.GameScreen is TitleScreen, 5, "the title");
         }
 
+        static SoundEffectInstance EffectSound(int Id)
+        {
+            object Effect = Play.Field<Array>(typeof(AudioSystem), "EffectInstances").GetValue(Id);
+            return (SoundEffectInstance)Effect.GetType().GetField("Sound").GetValue(Effect);
+        }
+
         [Fact]
         public void ScreensPlayTheirMusicAndEventsTheirSounds()
         {
@@ -156,7 +162,9 @@ namespace CrystalSkies.Tests
             {
                 int Id = GameHost.Get(Game => AudioSystem.PlayEffect(Sound));
                 Assert.True(Id >= 0, Sound);
+                SoundEffectInstance Instance = EffectSound(Id);
                 GameHost.Do(Game => AudioSystem.StopPlayingEffect(Id));
+                Assert.True(Instance.IsDisposed, Sound);
             }
 
             // Leaving the level fades its music out
@@ -177,8 +185,7 @@ namespace CrystalSkies.Tests
 
                 // while an effect played now stays silent
                 int Coin = GameHost.Get(Game => AudioSystem.PlayEffect("Coin"));
-                object Effect = Play.Field<Array>(typeof(AudioSystem), "EffectInstances").GetValue(Coin);
-                SoundEffectInstance CoinSound = (SoundEffectInstance)Effect.GetType().GetField("Sound").GetValue(Effect);
+                SoundEffectInstance CoinSound = EffectSound(Coin);
                 Assert.Equal(0, GameHost.Get(Game => CoinSound.Volume * SoundEffect.MasterVolume));
             }
             finally

@@ -2,8 +2,10 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Xml.Serialization;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
+using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Xunit;
 #endregion
@@ -124,9 +126,57 @@ namespace CrystalSkies.Tests
                 GameHost.Until(Game => ShownMessage() != null, 5, "the \"Failed to load game!\" message");
                 Assert.Equal("Failed to load game!", ShownMessage());
                 Assert.IsType<TitleScreen>(GameHost.Get(Game => Game.GameScreens.GameScreen));
+
+                // The first slot's tiles are cut short: it fails to load too, and no level starts
+                using (Stream Stream = File.Create(Path.Combine(Container, "Save0.xml")))
+                    new XmlSerializer(typeof(GameStateSaveStruct)).Serialize(Stream, new GameStateSaveStruct()
+                    {
+                        GameState = new GameState(), SavedLevel = new SavedLevel() { TileMapWidth = 30, TileMapHeight = 20 }
+                    });
+                File.WriteAllBytes(Path.Combine(Container, "Save0.bin"), new byte[0]);
+                GameHost.Until(Game => ShownMessage() == null, 10, "the last message to go");
+                GameHost.Press(Keys.Space);
+                Play.UntilSlotList();
+                GameHost.Press(Keys.Space);
+                GameHost.Until(Game => ShownMessage() != null, 5, "the \"Failed to load game!\" message");
+                Assert.Equal("Failed to load game!", ShownMessage());
+                Assert.Equal(GameScreenState.Active, GameHost.Get(Game => Game.GameScreens.GameScreen.State));
             }
             finally
             {
+                Guide.IsTrialMode = true;
+            }
+        }
+
+        [Fact]
+        public void FailedSaveLeavesItsSlotAsItWasAndLetsGoOfItsPicture()
+        {
+            GameHost.Start();
+            Guide.IsTrialMode = false;
+            string ManifestFile = Path.Combine(Container, "Manifest.xml");
+            try
+            {
+                PlayScreen Screen = Play.StartLevel(0);
+                Play.Pause(Screen);
+                Texture2D Picture = GameHost.Get(Game => Game.RTSaveImageCopy);
+                GameHost.Press(Keys.Down);
+                GameHost.Press(Keys.Space);
+                Play.UntilSlotList();
+
+                // The list can't be written: a folder stands where it goes
+                GameSaveManifest Manifest = Play.Field<GameSaveManifestOnDevice>(typeof(SaveLoadSystem), "Manifest").GameSaveManifest;
+                GameSaveManifestEntry Slot = Manifest[0];
+                File.Delete(ManifestFile);
+                Directory.CreateDirectory(ManifestFile);
+                GameHost.Press(Keys.Space);
+                GameHost.Until(Game => ShownMessage() == "Failed to save game!", 5, "the \"Failed to save game!\" message");
+                Assert.Same(Slot, Manifest[0]);
+                Assert.True(Picture.IsDisposed);
+            }
+            finally
+            {
+                if (Directory.Exists(ManifestFile))
+                    Directory.Delete(ManifestFile);
                 Guide.IsTrialMode = true;
             }
         }
